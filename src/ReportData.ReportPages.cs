@@ -83,4 +83,39 @@ namespace LanneZa
 			}
 		}
 	}
+
+	/// <remarks/>
+	[GeneratedCodeAttribute("xsd", "4.0.30319.1")]
+	[SerializableAttribute()]
+	[DebuggerStepThroughAttribute()]
+	[DesignerCategoryAttribute("code")]
+	[XmlTypeAttribute(AnonymousType = true)]
+	public class ReportPagesPageTitle
+	{
+	}
+
+	/// <remarks/>
+	[GeneratedCodeAttribute("xsd", "4.0.30319.1")]
+	[SerializableAttribute()]
+	[DebuggerStepThroughAttribute()]
+	[DesignerCategoryAttribute("code")]
+	[XmlTypeAttribute(AnonymousType = true)]
+	public class ReportPagesPageCol
+	{
+		private string idField;
+
+		/// <remarks/>
+		[XmlAttributeAttribute()]
+		public string id
+		{
+			get
+			{
+				return this.idField;
+			}
+			set
+			{
+				this.idField = value;
+			}
+		}
+	}
 }

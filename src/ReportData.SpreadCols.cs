@@ -92,4 +92,29 @@ namespace LanneZa
 			}
 		}
 	}
+
+	/// <remarks/>
+	[GeneratedCodeAttribute("xsd", "4.0.30319.1")]
+	[SerializableAttribute()]
+	[DebuggerStepThroughAttribute()]
+	[DesignerCategoryAttribute("code")]
+	[XmlTypeAttribute(AnonymousType = true)]
+	public class SpreadColsColHeader
+	{
+		private string valueField;
+
+		/// <remarks/>
+		[XmlTextAttribute()]
+		public string Value
+		{
+			get
+			{
+				return this.valueField;
+			}
+			set
+			{
+				this.valueField = value;
+			}
+		}
+	}
 }

@@ -1,0 +1,129 @@
+using System.IO;
+using System.Xml;
+using System.Xml.Xsl;
+using LanneZa;
+using Xunit;
+
+namespace NSDynamic
+{
+	/// <summary>
+	/// The host's dynamic methods that the test template calls.
+	/// </summary>
+	public class NSRuntime
+	{
+		public static XmlNode[] ReportPageLedger(ReportData<string, int> data, XmlNode xn)
+		{
+			XmlNode xnTable = xn.OwnerDocument.CreateElement("Table");
+			xnTable.InnerText = data.AppParams + xn.SelectNodes("Row").Count;
+
+			return new XmlNode[] { xnTable, xn.OwnerDocument.CreateElement("After") };
+		}
+
+		public static string ReportPart(ReportData<string, int> data, string attrib, string value)
+		{
+			return attrib + ":" + value;
+		}
+
+		public static string ReportPartTitle(ReportData<string, int> data, string attrib, string value)
+		{
+			return value.Replace("{a}", data.AppParams + data.AppData);
+		}
+	}
+}
+
+namespace LanneZa.Tests
+{
+	public class XslFoTests
+	{
+		private const string sTemplate = @"<Report>
+	<Page>
+		<Ledger code=""true"">
+			<Row/>
+			<Row/>
+		</Ledger>
+	</Page>
+	<Part title=""{t}"" note=""plain"">
+		<Ledger code=""true""/>
+		<Title>[{a}]</Title>
+		<Note> plain text </Note>
+		<Missing>{m}</Missing>
+	</Part>
+</Report>";
+
+		private const string sXslt = @"<xsl:stylesheet version=""1.0"" xmlns:xsl=""http://www.w3.org/1999/XSL/Transform"" xmlns:fo=""http://www.w3.org/1999/XSL/Format"">
+	<xsl:template match=""/Report"">
+		<fo:root><fo:page-sequence master-reference=""p""><fo:flow flow-name=""b"">
+			<xsl:for-each select=""*[not(@display) or @display='true']""><fo:block><xsl:value-of select="".""/></fo:block></xsl:for-each>
+		</fo:flow></fo:page-sequence></fo:root>
+	</xsl:template>
+</xsl:stylesheet>";
+
+		private static XmlDocument Expand(string sXml)
+		{
+			NSCommon.Dynamic exec = new NSCommon.Dynamic(typeof(NSDynamic.NSRuntime).Assembly);
+			XmlReader xrST = XmlReader.Create(new StringReader("<Strings><S id=\"1\">One</S></Strings>"));
+			MemoryStream ms = XslFo.GetSourceContent<string, int>(exec, "Year ", 7, new ReportImageList(), XmlReader.Create(new StringReader(sXml)), xrST, false);
+			XmlDocument xd = new XmlDocument();
+
+			xd.Load(new MemoryStream(ms.ToArray()));
+			return xd;
+		}
+
+		[Fact]
+		public void GetSourceContentExpandsTemplate()
+		{
+			XmlDocument xd = Expand(sTemplate);
+
+			Assert.Equal("Strings", xd.DocumentElement.FirstChild.Name);
+			Assert.Equal("<Page><Table>Year 2</Table><After /></Page>", xd.SelectSingleNode("/Report/Page").OuterXml);
+			Assert.Equal("title:{t}", xd.SelectSingleNode("/Report/Part/@title").Value);
+			Assert.Equal("plain", xd.SelectSingleNode("/Report/Part/@note").Value);
+			Assert.Equal("[Year 7]", xd.SelectSingleNode("/Report/Part/Title").InnerText);
+			Assert.Equal("plain text", xd.SelectSingleNode("/Report/Part/Note").InnerText);
+			// No ReportPartLedger nor ReportPartMissing method: traced, the element dropped and the
+			// text kept as it was.
+			Assert.Null(xd.SelectSingleNode("//Ledger"));
+			Assert.Equal("{m}", xd.SelectSingleNode("/Report/Part/Missing").InnerText);
+		}
+
+		private static string[] Render(string sXml, string sOut)
+		{
+			XslCompiledTransform trans = new XslCompiledTransform();
+			trans.Load(XmlReader.Create(new StringReader(sXslt)));
+			ReportImageList images = new ReportImageList();
+			images.AddImage("logo", new byte[] { 1 });
+			MemoryStream[] msaPdf = XslFo.XmlToPdf(trans, new MemoryStream(System.Text.Encoding.UTF8.GetBytes(sXml)), images, 2, true, sOut);
+			string[] saFo = new string[msaPdf.Length];
+
+			for (int i = 0; i < msaPdf.Length; i++)
+			{
+				Assert.StartsWith("%PDF", System.Text.Encoding.ASCII.GetString(msaPdf[i].ToArray()));
+				saFo[i] = File.ReadAllText(sOut + (msaPdf.Length > 1 ? i.ToString() : "") + ".fo");
+			}
+			return saFo;
+		}
+
+		[Fact]
+		public void XmlToPdfSharesThreadSectionsOverParts()
+		{
+			string sOut = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+			string[] saFo = Render("<Report><Title>Head</Title><S threadSection=\"true\" display=\"true\">SecA</S><S threadSection=\"true\" display=\"false\">SecH</S>"
+						+ "<S threadSection=\"true\" display=\"true\">SecB</S><S threadSection=\"true\" display=\"true\">SecC</S></Report>", sOut);
+
+			Assert.Equal(2, saFo.Length);
+			Assert.Contains("Head", saFo[0]);
+			Assert.Contains("SecA", saFo[0]);
+			Assert.Contains("SecB", saFo[0]);
+			Assert.DoesNotContain("SecC", saFo[0]);
+			Assert.Contains("Head", saFo[1]);
+			Assert.Contains("SecC", saFo[1]);
+			Assert.DoesNotContain("SecA", saFo[1]);
+			Assert.DoesNotContain("SecB", saFo[1]);
+			Assert.DoesNotContain("SecH", saFo[0] + saFo[1]);
+
+			saFo = Render("<Report><Title>Head</Title><S>Plain</S></Report>", sOut);
+			Assert.Single(saFo);
+			Assert.Contains("Plain", saFo[0]);
+		}
+	}
+}
