@@ -210,7 +210,7 @@ namespace LanneZa {
             XmlDocument xd = new XmlDocument();
             object[] parameters = new object[2];
 
-            XmlNode xn = xd.ReadNode(xr);
+            XmlNode xn = xd.ReadNode(xr.ReadSubtree());
             parameters[0] = data;
             parameters[1] = xn;
 
@@ -219,8 +219,8 @@ namespace LanneZa {
             for (i = 0; i <= xr.Depth; i++)
                 sb.Append(namePath[i]);
             try {
-                // ReadNode has already moved the reader past this element, so the caller does not
-                // see its end tag.
+                // The subtree leaves the reader on this element's own last node, so the caller's
+                // next Read lands on the node after it.
                 return ((XmlNode[])exec.ExecuteMethod("NSDynamic", "NSRuntime", sb.ToString(), parameters));
             }
             catch (Exception e) {
@@ -299,8 +299,8 @@ namespace LanneZa {
                         if (xr.HasAttributes) {
                             sValue = xr.GetAttribute("code");
                             // A code="true" element is replaced entirely by the returned nodes.
-                            // The break skips writing its start tag, and ReadNode has consumed its
-                            // end tag.
+                            // The break skips writing its start tag, and the reader is left on its
+                            // last node, so its end tag is not written either.
                             if ((sValue != null) && (Convert.ToBoolean(sValue))) {
                                 xr.MoveToElement();
                                 xnResultNodes = ProcessElementInCode(exec, data, xr, namePath);

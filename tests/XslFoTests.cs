@@ -1,4 +1,5 @@
 using System.IO;
+using System.Text.RegularExpressions;
 using System.Xml;
 using System.Xml.Xsl;
 using LanneZa;
@@ -69,10 +70,12 @@ namespace LanneZa.Tests
 			return xd;
 		}
 
-		[Fact]
-		public void GetSourceContentExpandsTemplate()
+		[Theory]
+		[InlineData(false)]
+		[InlineData(true)]
+		public void GetSourceContentExpandsTemplate(bool bCompact)
 		{
-			XmlDocument xd = Expand(sTemplate);
+			XmlDocument xd = Expand(bCompact ? Regex.Replace(sTemplate, @">\s+<", "><") : sTemplate);
 
 			Assert.Equal("Strings", xd.DocumentElement.FirstChild.Name);
 			Assert.Equal("<Page><Table>Year 2</Table><After /></Page>", xd.SelectSingleNode("/Report/Page").OuterXml);
