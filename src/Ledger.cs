@@ -26,7 +26,7 @@ namespace LanneZa
 
 		public static void WriteColumn<P, M>(ReportData<P, M> data, XmlNode xn, LedgerColumn<P, M> column, bool setWidth)
 		{
-			XmlNode xnCol = xn.OwnerDocument.CreateElement("Col");
+			XmlNode xnCol = xn.OwnerDocument.CreateElement(xn.Prefix, "Col", xn.NamespaceURI);
 
 			// The display flag is written first, so it precedes id and width in the attribute
 			// order.

@@ -168,8 +168,8 @@ namespace LanneZa {
                 }
 
                 xmlStreams[i].Seek(0, SeekOrigin.Begin);
-                // The save overwrites from position 0. Hiding only grows each "False" value, so
-                // the new content is not shorter than the old.
+                // The stream is emptied first, as the saved content may be shorter than the old.
+                xmlStreams[i].SetLength(0);
                 xdXmlThread.Save(xmlStreams[i]);
 
                 pdfStreams[i] = GeneratePdf(trans, xmlStreams[i], imgList, i, bDebug, sOut);
@@ -214,9 +214,9 @@ namespace LanneZa {
             parameters[0] = data;
             parameters[1] = xn;
 
-            // The method name is the element path down to the current depth. The path holds names
-            // only down to the nearest depth, so it must have depth+1 entries.
-            for (i = 0; i <= xr.Depth; i++)
+            // The method name is the element path down to this element, without the single
+            // lowercase-letter names that the path leaves out.
+            for (i = 0; i < namePath.Count; i++)
                 sb.Append(namePath[i]);
             try {
                 // The subtree leaves the reader on this element's own last node, so the caller's
@@ -307,21 +307,29 @@ namespace LanneZa {
                                 if (xnResultNodes != null)
                                     for (i = 0; i < xnResultNodes.Length; i++)
                                         xnResultNodes[i].WriteTo(xw);
+                                // Its end tag is not read either, so its name is taken off the path
+                                // here.
+                                if ((xr.Name.Length != 1) || (xr.Name[0] < 'a') || (xr.Name[0] > 'z'))
+                                    namePath.RemoveAt(namePath.Count - 1);
                                 break;
                             }
                         }
-                        xw.WriteStartElement(xr.Prefix, xr.Name, xr.NamespaceURI);
+                        xw.WriteStartElement(xr.Prefix, xr.LocalName, xr.NamespaceURI);
                         if (xr.HasAttributes) {
                             while (xr.MoveToNextAttribute())
-                                xw.WriteAttributeString(xr.Name, ApplyDynamicContent(exec, data, namePath, xr.Name, xr.Value));
+                                xw.WriteAttributeString(xr.Prefix, xr.LocalName, xr.NamespaceURI, ApplyDynamicContent(exec, data, namePath, xr.Name, xr.Value));
                             xr.MoveToElement();
                         }
                         // The string table is inserted once, as the first child of the root
                         // element.
-                        if ((namePath.Count == 1) && (xnST != null)) // Append node here only at comp
+                        if ((xr.Depth == 0) && (xnST != null)) // Append node here only at comp
                             xnST.WriteTo(xw);
-                        if (xr.IsEmptyElement)
+                        if (xr.IsEmptyElement) {
                             xw.WriteEndElement();// Empty code nodes are output as a full element as in <attributes></attributes> anyway, which when processed generates an empty Xml output that must be resolved here
+                            // An empty element has no end tag to take its name off the path.
+                            if ((xr.Name.Length != 1) || (xr.Name[0] < 'a') || (xr.Name[0] > 'z'))
+                                namePath.RemoveAt(namePath.Count - 1);
+                        }
                         break;
                     case XmlNodeType.Text:
                         // Text is trimmed, so surrounding whitespace in the template is dropped.

@@ -44,6 +44,11 @@ namespace LanneZa.Tests
 				+ "<Row id=\"sep\"><Cell id=\"Year\">\u00A0</Cell><Cell year=\"0\" id=\"Sales\">\u00A0</Cell></Row>"
 				+ "<Row id=\"c\"><Cell id=\"Year\">2003</Cell><Cell year=\"3\" id=\"Sales\">" + string.Format("{0:N2}", 3.0) + "</Cell></Row>"
 				+ "</Ledger>", xd.OuterXml);
+
+			// Headers take the template node's namespace, as rows and cells do.
+			xd.LoadXml("<Ledger xmlns=\"urn:r\"/>");
+			Ledger.WriteLedger<object, AppData>(data, xd.DocumentElement, xd.DocumentElement.ChildNodes, columns.GetRange(0, 1), durations.GetRange(0, 1));
+			Assert.Equal(2, xd.SelectNodes("/*/*[namespace-uri() = 'urn:r']").Count);
 		}
 
 		private static T Read<T>(string sRoot, string sXml)

@@ -36,17 +36,18 @@ namespace LanneZa.Tests
 {
 	public class XslFoTests
 	{
-		private const string sTemplate = @"<Report>
+		private const string sTemplate = @"<Report xmlns:x=""urn:x"">
 	<Page>
 		<Ledger code=""true"">
 			<Row/>
 			<Row/>
 		</Ledger>
+		<b><Ledger code=""true""><Row/></Ledger></b>
 	</Page>
 	<Part title=""{t}"" note=""plain"">
 		<Ledger code=""true""/>
-		<Title>[{a}]</Title>
-		<Note> plain text </Note>
+		<Title>[{a}]<Br/>{a}<Br code=""true""/>{a}</Title>
+		<x:Note x:kind=""n""> plain text </x:Note>
 		<Missing>{m}</Missing>
 	</Part>
 </Report>";
@@ -78,11 +79,15 @@ namespace LanneZa.Tests
 			XmlDocument xd = Expand(bCompact ? Regex.Replace(sTemplate, @">\s+<", "><") : sTemplate);
 
 			Assert.Equal("Strings", xd.DocumentElement.FirstChild.Name);
-			Assert.Equal("<Page><Table>Year 2</Table><After /></Page>", xd.SelectSingleNode("/Report/Page").OuterXml);
+			// A single-letter ancestor is left out of the method name: ReportPageLedger again.
+			Assert.Equal("<Page><Table>Year 2</Table><After /><b><Table>Year 1</Table><After /></b></Page>", xd.SelectSingleNode("/Report/Page").OuterXml);
 			Assert.Equal("title:{t}", xd.SelectSingleNode("/Report/Part/@title").Value);
 			Assert.Equal("plain", xd.SelectSingleNode("/Report/Part/@note").Value);
-			Assert.Equal("[Year 7]", xd.SelectSingleNode("/Report/Part/Title").InnerText);
-			Assert.Equal("plain text", xd.SelectSingleNode("/Report/Part/Note").InnerText);
+			// Text after an empty element or a code element is named from its own parent.
+			Assert.Equal("[Year 7]Year 7Year 7", xd.SelectSingleNode("/Report/Part/Title").InnerText);
+			XmlElement xeNote = (XmlElement)xd.GetElementsByTagName("Note", "urn:x")[0];
+			Assert.Equal("plain text", xeNote.InnerText);
+			Assert.Equal("n", xeNote.GetAttribute("kind", "urn:x"));
 			// No ReportPartLedger nor ReportPartMissing method: traced, the element dropped and the
 			// text kept as it was.
 			Assert.Null(xd.SelectSingleNode("//Ledger"));
@@ -110,8 +115,9 @@ namespace LanneZa.Tests
 		public void XmlToPdfSharesThreadSectionsOverParts()
 		{
 			string sOut = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-			string[] saFo = Render("<Report><Title>Head</Title><S threadSection=\"true\" display=\"true\">SecA</S><S threadSection=\"true\" display=\"false\">SecH</S>"
-						+ "<S threadSection=\"true\" display=\"true\">SecB</S><S threadSection=\"true\" display=\"true\">SecC</S></Report>", sOut);
+			// Indented wider than the parts are saved, so each part's XML comes out shorter than its input.
+			string[] saFo = Render("<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<Report>\n    <Title>Head</Title>\n    <S threadSection=\"true\" display=\"true\">SecA</S>\n    <S threadSection=\"true\" display=\"false\">SecH</S>"
+						+ "\n    <S threadSection=\"true\" display=\"true\">SecB</S>\n    <S threadSection=\"true\" display=\"true\">SecC</S>\n</Report>", sOut);
 
 			Assert.Equal(2, saFo.Length);
 			Assert.Contains("Head", saFo[0]);
