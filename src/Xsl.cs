@@ -33,8 +33,8 @@ namespace LanneZa {
             XmlReader xrSource = new XmlTextReader(msXml) { XmlResolver = null };
 
             try {
-                XmlWriter xs = XmlWriter.Create(msXslFo);
-                trans.Transform(xrSource, xs);
+                XmlWriter xw = XmlWriter.Create(msXslFo);
+                trans.Transform(xrSource, xw);
                 if (bDebug) {
                     // The thread number is appended to the debug .fo file name so parallel parts
                     // do not overwrite each other. A value of -1 means a single part with no
