@@ -9,9 +9,9 @@ using System.Threading.Tasks;
 
 namespace LanneZa {
 
-    public delegate void OverrideLedgerCellDelegate<P, M>(ReportData<P, M> data, System.Xml.XmlNode cell, LedgerColumn<P, M> column, LedgerDuration duration);
+    public delegate void OverrideLedgerCellDelegate<P, M>(ReportData<P, M> data, XmlNode cell, LedgerColumn<P, M> column, LedgerDuration duration);
 
-    public delegate void OverrideLedgerRowDelegate<P, M>(ReportData<P, M> data, System.Xml.XmlNode row, LedgerDuration duration);
+    public delegate void OverrideLedgerRowDelegate<P, M>(ReportData<P, M> data, XmlNode row, LedgerDuration duration);
 
     public class XslFo {
 
